@@ -99,25 +99,25 @@ namespace ImprovedCrossbows
             Vector3 forward = camera.forward;
 
             // Hits between the camera and the spawn point are ignored.
-            float flightToTarget = Vector3.Dot(spawnPoint - origin, forward);
+            float spawnDistance = Vector3.Dot(spawnPoint - origin, forward);
 
             int count = Physics.RaycastNonAlloc(origin, forward, Hits, MaxAimDistance, RayMask, QueryTriggerInteraction.Ignore);
 
-            float target = MaxAimDistance;
+            float nearest = MaxAimDistance;
             for (int i = 0; i < count; i++)
             {
                 RaycastHit hit = Hits[i];
                 // Keeps the nearest remaining hit; the shooter's own colliders are excluded even
                 // past the spawn point.
-                if (hit.distance <= flightToTarget || hit.distance >= target ||
+                if (hit.distance <= spawnDistance || hit.distance >= nearest ||
                     hit.collider.GetComponentInParent<Character>() == shooter)
                 {
                     continue;
                 }
-                target = hit.distance;
+                nearest = hit.distance;
             }
 
-            return origin + forward * target;
+            return origin + forward * nearest;
         }
     }
 }
