@@ -35,11 +35,10 @@ namespace ImprovedCrossbows {
          /// </summary>
          static void Prefix(Player __instance,
             ref bool block, ref bool blockHold, bool jump, bool dodge) {
-            var local = Player.m_localPlayer;
             // Only the local player outside a doodad controller can zoom; other players always get
             // false
-            bool doodad = __instance == local ? __instance.GetDoodadController() is null : false;
-            held = blockHold && Plugin.ZoomWithBlockButton && doodad
+            bool canZoom = __instance == Player.m_localPlayer && __instance.GetDoodadController() is null;
+            held = blockHold && Plugin.ZoomWithBlockButton && canZoom
                && Plugin.IsCrossbow(__instance.GetCurrentWeapon());
 
             // Jumping or dodging keeps the block input, so zooming does not swallow those actions
