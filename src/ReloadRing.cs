@@ -136,19 +136,19 @@ namespace ImprovedCrossbows {
 
          // Scales every alpha so the fill alpha equals the configured opacity, e.g. 0.4 / 0.8 =
          // 0.5 gives fill 0.4 and track 0.075
-         float opacity = Plugin.ReloadRingOpacity / FillAlpha;
+         float opacityFactor = Plugin.ReloadRingOpacity / FillAlpha;
 
          if (overriding) {
             if (!sweeping) lastFill = Mathf.Clamp01(
                (reloading ? data.m_time : reloadSeconds + finishTime) / reloadTotal);
 
             fill.fillAmount = lastFill;
-            fill.color = White((reloading && Plugin.IsReloadPaused(player) ? PausedAlpha : FillAlpha) * opacity);
-            track.color = White(TrackAlpha * opacity);
+            fill.color = White((reloading && Plugin.IsReloadPaused(player) ? PausedAlpha : FillAlpha) * opacityFactor);
+            track.color = White(TrackAlpha * opacityFactor);
          }
 
          // The flash is capped at full alpha even when the opacity factor exceeds 1
-         UpdateFlash(Mathf.Min(1f, opacity));
+         UpdateFlash(Mathf.Min(1f, opacityFactor));
          if (overriding || flash.gameObject.activeSelf) HideStealth(__instance);
       }
 
