@@ -20,7 +20,7 @@ namespace ImprovedCrossbows
                 return;
             }
 
-            player.GetActionProgress(out string action, out float progress, out Player.MinorActionData data);
+            player.GetActionProgress(out string _, out float progress, out Player.MinorActionData data);
 
             bool reloading = data != null && data.m_type == Player.MinorActionData.ActionType.Reload;
             string reload = !reloading ? "none" : Plugin.IsReloadPaused(player) ? "paused" : "running";
